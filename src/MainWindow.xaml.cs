@@ -373,6 +373,18 @@ namespace BRAVINO
             }
         }
 
+        private async void Connect_Click(object sender, RoutedEventArgs e) =>
+            await Vm.ConnectAsync();
+
+        private async void Disconnect_Click(object sender, RoutedEventArgs e) =>
+            await Vm.DisconnectAsync();
+
+        private async void ToggleOutput_Click(object sender, RoutedEventArgs e) =>
+            await Vm.ToggleOutputHotkeyAsync();
+
+        private async void Preset_Click(object sender, RoutedEventArgs e) =>
+            await Vm.ApplyPresetAsync((BRAVINO.Models.PresetData)((FrameworkElement)sender).DataContext);
+
         private void OpenSettings_Click(object sender, RoutedEventArgs e)
         {
             var win = new SettingsWindow { Owner = this, DataContext = Vm };

@@ -47,7 +47,7 @@ public interface IQuaratorService : IDisposable
     /// <summary>
     /// Прочитати фактичні значення напруги, струму та стан виходу за один виклик.
     /// </summary>
-    Task<(double? voltage, double? current, bool? outputOn)> ReadAllAsync();
+    Task<(double? voltage, double? current, bool? isOutputOn)> ReadAllAsync();
 
     /// <summary>
     /// Увімкнути або вимкнути вихід живлення.
@@ -70,7 +70,7 @@ public interface IQuaratorService : IDisposable
     /// Прочитати задані уставки напруги та струму.
     /// </summary>
     /// <returns>Кортеж (напруга В, струм А) або (null, null) якщо не вдалося зчитати</returns>
-    Task<(double? setVoltage, double? setCurrent)> ReadSetValuesAsync();
+    Task<(double? voltage, double? current)> ReadSetValuesAsync();
 
     /// <summary>
     /// Прочитати мережеву конфігурацію пристрою.
