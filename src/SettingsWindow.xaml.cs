@@ -70,6 +70,12 @@ public partial class SettingsWindow : Window
 
     private void WindowMode_Narrow_Click(object sender, RoutedEventArgs e)
     {
+        Vm.WindowMode = "Narrow";
+    }
+
+    private void WindowMode_Normal_Click(object sender, RoutedEventArgs e)
+    {
+        Vm.WindowMode = "Normal";
     }
 
     // ── TextBox multiparamètre ──────────────────────────────────────
