@@ -171,7 +171,8 @@ namespace BRAVINO
             var tb = (TextBox)sender;
             // The box is refilled from the setpoint in the field's format on focus, so editing
             // always starts from a well-formed value with a decimal point.
-            tb.Text = Vm.SetVoltage.ToString(Vm.VoltageFormat);
+            tb.Text = Vm.SetVoltage.ToString(Vm.VoltageFormat,
+                System.Globalization.CultureInfo.InvariantCulture);
             // Selecting all is deferred to Background priority so it runs after the click that
             // gave focus, which would otherwise place the caret and clear the selection.
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
@@ -219,7 +220,8 @@ namespace BRAVINO
         {
             Vm.CurrentInputFocused = true;
             var tb = (TextBox)sender;
-            tb.Text = Vm.SetCurrent.ToString(Vm.CurrentFormat);
+            tb.Text = Vm.SetCurrent.ToString(Vm.CurrentFormat,
+                System.Globalization.CultureInfo.InvariantCulture);
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
                 new System.Action(tb.SelectAll));
         }
@@ -273,7 +275,8 @@ namespace BRAVINO
             // formatted with the field's format is used instead, so there is always a dot to
             // anchor on.
             if (!text.Contains('.'))
-                text = (isVoltage ? Vm.SetVoltage : Vm.SetCurrent).ToString(format);
+                text = (isVoltage ? Vm.SetVoltage : Vm.SetCurrent).ToString(format,
+                    System.Globalization.CultureInfo.InvariantCulture);
             int dot = text.IndexOf('.');
             if (dot < 0) return;
             int caret = System.Math.Max(0, System.Math.Min(tb.CaretIndex, text.Length));
@@ -400,6 +403,8 @@ namespace BRAVINO
             if (Vm.IsChartRecording || !Vm.ShowChartTooltip)
             {
                 ChartTooltip.Visibility = Visibility.Collapsed;
+                ChartDotGlow.Visibility = Visibility.Collapsed;
+                ChartDot.Visibility = Visibility.Collapsed;
                 return;
             }
             int count = Vm.CurrentValues.Count;
@@ -418,6 +423,8 @@ namespace BRAVINO
             if (pos.X < drawMargin.Left || pos.X > drawMargin.Left + drawMargin.Width)
             {
                 ChartTooltip.Visibility = Visibility.Collapsed;
+                ChartDotGlow.Visibility = Visibility.Collapsed;
+                ChartDot.Visibility = Visibility.Collapsed;
                 return;
             }
             var axisX = TheChart.AxisX[0];

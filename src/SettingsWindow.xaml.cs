@@ -105,7 +105,7 @@ public partial class SettingsWindow : Window
                 System.Globalization.CultureInfo.InvariantCulture, out double v)) return;
         // Clamps to 0..MaxVoltage at 2 decimals, e.g. 31.5 with a 30 V limit becomes "30.00".
         v = Math.Round(Math.Max(0, Math.Min(Vm.MaxVoltage, v)), 2);
-        tb.Text = v.ToString("0.00");
+        tb.Text = v.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
         // Does nothing when the box has no binding.
         tb.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
     }
@@ -117,7 +117,7 @@ public partial class SettingsWindow : Window
                 System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.InvariantCulture, out double a)) return;
         a = Math.Round(Math.Max(0, Math.Min(Vm.MaxCurrent, a)), 3);
-        tb.Text = a.ToString("0.000");
+        tb.Text = a.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
         tb.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
     }
 

@@ -65,7 +65,7 @@ internal class UdpTransport : IPowerSupplyTransport
         // Запускаємо окремий loop для отримання пакетів
         _loopCts = new CancellationTokenSource();
         // Fire-and-forget; the loop stops on cancellation, socket disposal or the first unexpected
-        // error, after which queries only time out.
+        // error, after which queries only time out. A connection reset is not one of those.
         _ = Task.Run(() => ReceiveLoopAsync(_loopCts.Token));
 
         return Task.FromResult(true);
@@ -108,6 +108,10 @@ internal class UdpTransport : IPowerSupplyTransport
             catch (ObjectDisposedException)
             {
                 break;
+            }
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset)
+            {
+                // A port-unreachable reply to an earlier datagram; the socket still receives.
             }
             catch (Exception ex)
             {
