@@ -146,7 +146,7 @@ namespace BRAVINO
             {
                 // F1 maps to preset 0 and F8 to preset 7. A key beyond the number of presets is
                 // not handled and passes on.
-                int i = (int)(e.Key - Key.F1);
+                int i = e.Key - Key.F1;
                 if (i < Vm.QuickPresets.Count)
                 {
                     e.Handled = true;

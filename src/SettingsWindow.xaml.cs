@@ -65,7 +65,7 @@ public partial class SettingsWindow : Window
     {
         var dlg = new ColorPickerWindow(init) { Owner = this };
         // Null when the picker is cancelled, so the caller keeps the current colour.
-        return dlg.ShowDialog() == true ? dlg.SelectedColor : (Color?)null;
+        return dlg.ShowDialog() == true ? dlg.SelectedColor : null;
     }
 
     private void WindowMode_Narrow_Click(object sender, RoutedEventArgs e)

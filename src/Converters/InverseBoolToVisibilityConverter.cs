@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
-using BoolVis = System.Windows.Visibility;
 
 namespace BRAVINO.Converters;
 
@@ -11,10 +10,10 @@ namespace BRAVINO.Converters;
 public class BoolToVisibilityConverter : IValueConverter
 {
     public object Convert(object value, System.Type targetType, object parameter, CultureInfo culture) =>
-        value is bool b && b ? BoolVis.Visible : BoolVis.Collapsed;
+        value is bool b && b ? Visibility.Visible : Visibility.Collapsed;
 
     public object ConvertBack(object value, System.Type targetType, object parameter, CultureInfo culture) =>
-        value is BoolVis v && v == BoolVis.Visible;
+        value is Visibility v && v == Visibility.Visible;
 }
 /// <summary>
 /// Collapses the element for true and shows it for false, null or any non-bool value.
@@ -22,11 +21,11 @@ public class BoolToVisibilityConverter : IValueConverter
 public class InverseBoolToVisibilityConverter : IValueConverter
 {
     public object Convert(object value, System.Type targetType, object parameter, CultureInfo culture) =>
-        value is bool b && b ? BoolVis.Collapsed : BoolVis.Visible;
+        value is bool b && b ? Visibility.Collapsed : Visibility.Visible;
 
     /// <summary>
     /// Returns true only for Collapsed; Hidden maps to false.
     /// </summary>
     public object ConvertBack(object value, System.Type targetType, object parameter, CultureInfo culture) =>
-        value is BoolVis v && v == BoolVis.Collapsed;
+        value is Visibility v && v == Visibility.Collapsed;
 }

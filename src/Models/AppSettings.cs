@@ -1,5 +1,3 @@
-using BRAVINO.Models;
-
 namespace BRAVINO.Models;
 
 /// <summary>

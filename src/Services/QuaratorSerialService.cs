@@ -196,8 +196,8 @@ public class QuaratorSerialService : IQuaratorService, IDisposable
             var vStr = await QueryInternalAsync(CmdVSetQ);
             var iStr = await QueryInternalAsync(CmdISetQ);
             return (
-                double.TryParse(vStr, System.Globalization.NumberStyles.Any, IC, out var v) ? v : (double?)null,
-                double.TryParse(iStr, System.Globalization.NumberStyles.Any, IC, out var c) ? c : (double?)null);
+                double.TryParse(vStr, System.Globalization.NumberStyles.Any, IC, out var v) ? v : null,
+                double.TryParse(iStr, System.Globalization.NumberStyles.Any, IC, out var c) ? c : null);
         }
         finally { _lock.Release(); }
     }
@@ -231,7 +231,7 @@ public class QuaratorSerialService : IQuaratorService, IDisposable
             double.TryParse(iStr, System.Globalization.NumberStyles.Any, IC, out double c);
             // KWR102 skips STATUS? and reports output state as unknown (null); bit 0x40 of the
             // status byte is read as output on, e.g. 0x50 gives true and 0x10 gives false.
-            var statusByte = IsKWR102 ? (byte?)null : await QueryByteInternalAsync("STATUS?");
+            var statusByte = IsKWR102 ? null : await QueryByteInternalAsync("STATUS?");
             bool? isOn = statusByte.HasValue ? (statusByte.Value & 0x40) != 0 : null;
             // Unparseable replies are logged with their raw text so an empty reply can be told
             // apart from a malformed one.
@@ -240,8 +240,8 @@ public class QuaratorSerialService : IQuaratorService, IDisposable
             // Unlike ReadActualValuesAsync, a failed parse yields null here instead of 0, so
             // callers can tell no reading from a real zero.
             return (
-                double.TryParse(vStr, System.Globalization.NumberStyles.Any, IC, out double _v) ? _v : (double?)null,
-                double.TryParse(iStr, System.Globalization.NumberStyles.Any, IC, out double _c) ? _c : (double?)null,
+                double.TryParse(vStr, System.Globalization.NumberStyles.Any, IC, out double _v) ? _v : null,
+                double.TryParse(iStr, System.Globalization.NumberStyles.Any, IC, out double _c) ? _c : null,
                 isOn);
         }
         finally { _lock.Release(); }
@@ -279,13 +279,13 @@ public class QuaratorSerialService : IQuaratorService, IDisposable
     }
 
     // --- LAN settings read / write ---
-    public async Task<BRAVINO.Models.QuaratorNetworkSettings?> ReadNetworkSettingsAsync()
+    public async Task<QuaratorNetworkSettings?> ReadNetworkSettingsAsync()
     {
         await _lock.WaitAsync();
         try
         {
             if (!IsConnected) return null;
-            var result = new BRAVINO.Models.QuaratorNetworkSettings();
+            var result = new QuaratorNetworkSettings();
             result.DhcpEnabled = (await QueryInternalAsync(":SYST:DHCP?")).Trim() == "1";
             result.IpAddress = (await QueryInternalAsync(":SYST:IPADdress?")).Trim();
             result.SubnetMask = (await QueryInternalAsync(":SYST:SMASK?")).Trim();
