@@ -288,7 +288,6 @@ namespace BRAVINO
             else if (text[caret] == '.') target = caret - 1;
             else target = caret;
             if (target < 0 || !char.IsDigit(text[target])) return;
-            int savedCaret = caret;
             string newText;
             // Digits left of the dot change the whole part as one number, clamped to
             // 0..floor(max). With max 30.5, "30.00" stays "30.00" on Up. Digits right of the dot
@@ -313,7 +312,7 @@ namespace BRAVINO
             // text has reached the TextBox. It is clamped because the new text can be shorter.
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
                 new System.Action(() =>
-                    tb.CaretIndex = System.Math.Min(savedCaret, tb.Text.Length)));
+                    tb.CaretIndex = System.Math.Min(caret, tb.Text.Length)));
         }
 
         /// <summary>Inserts typed char treating '.' as the decimal point; no auto padding.</summary>

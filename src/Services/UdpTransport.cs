@@ -136,8 +136,7 @@ internal class UdpTransport : IPowerSupplyTransport
     private void LogTx(string command, byte[] packet)
     {
         var hex = BitConverter.ToString(packet);
-        var text = command;
-        Log($"TX [{packet.Length}B]:  hex=[{hex}]  text=\"{text}\"");
+        Log($"TX [{packet.Length}B]:  hex=[{hex}]  text=\"{command}\"");
     }
 
     public async Task<string> QueryAsync(string command)
