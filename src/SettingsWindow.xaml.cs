@@ -85,15 +85,15 @@ public partial class SettingsWindow : Window
         // Blocks the default insertion so every typed character goes through InsertChar.
         e.Handled = true;
         // A maximum up to 9.999 allows one integer digit; above that, two (e.g. 30 V gives 2).
-        int int_digits = Vm.MaxVoltage <= 9.999 ? 1 : 2;
-        InsertChar((TextBox)sender, e.Text, Vm.VoltageFormat, int_digits);
+        int intDigits = Vm.MaxVoltage <= 9.999 ? 1 : 2;
+        InsertChar((TextBox)sender, e.Text, Vm.VoltageFormat, intDigits);
     }
 
     private void PresetA_PreviewTextInput(object sender, TextCompositionEventArgs e)
     {
         e.Handled = true;
-        int int_digits = Vm.MaxCurrent <= 9.999 ? 1 : 2;
-        InsertChar((TextBox)sender, e.Text, Vm.CurrentFormat, int_digits);
+        int intDigits = Vm.MaxCurrent <= 9.999 ? 1 : 2;
+        InsertChar((TextBox)sender, e.Text, Vm.CurrentFormat, intDigits);
     }
 
     private void PresetV_LostFocus(object sender, RoutedEventArgs e)
@@ -153,10 +153,10 @@ public partial class SettingsWindow : Window
         int selLen = tb.SelectionLength;
 
         string before = tb.Text[..insertPos];
-        string after2 = tb.Text[(insertPos + selLen)..];
+        string after = tb.Text[(insertPos + selLen)..];
         // The text as it would be with the selection removed, so the limits count only what
         // remains.
-        string fused = before + after2;
+        string fused = before + after;
 
         int dotPos = fused.IndexOf('.');
 
@@ -164,7 +164,7 @@ public partial class SettingsWindow : Window
         {
             // Only one decimal point is allowed.
             if (dotPos >= 0) return;
-            tb.Text = before + "." + after2;
+            tb.Text = before + "." + after;
             tb.CaretIndex = insertPos + 1;
             return;
         }
@@ -177,7 +177,7 @@ public partial class SettingsWindow : Window
             // Partie entière pas encore pleine : insertion simple
             if (count < intDigits)
             {
-                tb.Text = before + c + after2;
+                tb.Text = before + c + after;
                 tb.CaretIndex = insertPos + 1;
                 return;
             }
@@ -185,7 +185,7 @@ public partial class SettingsWindow : Window
             // Partie entière pleine et curseur en fin de partie entière : passage en décimal
             if (count == intDigits && before.Count(char.IsDigit) == intDigits)
             {
-                tb.Text = before + "." + c + after2;
+                tb.Text = before + "." + c + after;
                 tb.CaretIndex = before.Length + 2;
                 return;
             }
@@ -199,14 +199,14 @@ public partial class SettingsWindow : Window
         {
             int decUsed = fused[(dotPos + 1)..].Count(char.IsDigit);
             if (decUsed >= decDigits) return;
-            tb.Text = before + c + after2;
+            tb.Text = before + c + after;
             tb.CaretIndex = insertPos + 1;
             return;
         }
 
         int intUsed = fused[..dotPos].Count(char.IsDigit);
         if (intUsed >= intDigits) return;
-        tb.Text = before + c + after2;
+        tb.Text = before + c + after;
         tb.CaretIndex = insertPos + 1;
     }
 

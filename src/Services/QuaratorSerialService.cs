@@ -240,8 +240,8 @@ public class QuaratorSerialService : IQuaratorService, IDisposable
             // Unlike ReadActualValuesAsync, a failed parse yields null here instead of 0, so
             // callers can tell no reading from a real zero.
             return (
-                double.TryParse(vStr, System.Globalization.NumberStyles.Any, IC, out double _v) ? _v : null,
-                double.TryParse(iStr, System.Globalization.NumberStyles.Any, IC, out double _c) ? _c : null,
+                double.TryParse(vStr, System.Globalization.NumberStyles.Any, IC, out double voltage) ? voltage : null,
+                double.TryParse(iStr, System.Globalization.NumberStyles.Any, IC, out double current) ? current : null,
                 isOn);
         }
         finally { _lock.Release(); }
@@ -265,8 +265,8 @@ public class QuaratorSerialService : IQuaratorService, IDisposable
         {
             // No connection check here; with no transport the byte query yields null and the
             // method returns false.
-            var byte1 = await QueryByteInternalAsync("STATUS?");
-            return byte1.HasValue && (byte1.Value & 0x40) != 0;
+            var status = await QueryByteInternalAsync("STATUS?");
+            return status.HasValue && (status.Value & 0x40) != 0;
         }
         finally { _lock.Release(); }
     }

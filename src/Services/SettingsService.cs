@@ -53,8 +53,8 @@ public class SettingsService
             if (d.ContainsKey("WT_ENABLE")) {
                 s.WatermarkExplicit = true;
                 s.WatermarkEnabled = Get(d, "WT_ENABLE", "YES").Equals("YES", StringComparison.OrdinalIgnoreCase);
-                var _wt = Get(d, "WT_TEXT", "");
-                s.WatermarkText = _wt.Length > 12 ? _wt.Substring(0, 12) : _wt;
+                var watermarkText = Get(d, "WT_TEXT", "");
+                s.WatermarkText = watermarkText.Length > 12 ? watermarkText.Substring(0, 12) : watermarkText;
             }
             // Preset values are keyed as Name_V and Name_A; missing or unparseable entries keep
             // the preset's built-in defaults.
